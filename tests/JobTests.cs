@@ -82,9 +82,7 @@ namespace McBrowserLauncher.Tests
             try
             {
                 Assert.True(WaitFor(() => Program.EngineAlive(500)));
-                Process engine = (Process)typeof(TrayContext)
-                    .GetField("engine", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tray);
-                engine.Kill();
+                Field<Process>(tray, "engine").Kill();
                 Assert.True(WaitFor(() => ReadLog().Contains("==== Motor detenido (código ")));
             }
             finally { Click(tray, "Salir de McBrowser"); }
@@ -173,9 +171,12 @@ namespace McBrowserLauncher.Tests
 
         private static void Click(TrayContext context, string text)
         {
-            NotifyIcon icon = (NotifyIcon)typeof(TrayContext)
-                .GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(context);
-            icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
+            Field<NotifyIcon>(context, "tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
+        }
+
+        private static T Field<T>(TrayContext context, string name)
+        {
+            return (T)typeof(TrayContext).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(context);
         }
 
         private static string ReadLog()
