@@ -304,17 +304,18 @@ namespace McBrowserLauncher
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. It reads the engine field, which StopEngine may already
-        /// have set to null; the try then leaves code at 0.
+        /// Runs on a thread-pool thread. It reads the code from the process that exited, since
+        /// StopEngine may already have cleared the engine field or a restart replaced it.
         /// </summary>
         private void OnEngineExited(object sender, EventArgs e)
         {
             int code = 0;
-            try { code = engine.ExitCode; } catch { }
+            try { code = ((Process)sender).ExitCode; } catch { }
             Log("==== Motor detenido (código " + code + ") ====");
             // Exits caused by quitting or restarting are expected, so no warning is shown for
-            // them.
-            if (exiting || restarting) return;
+            // them. A process that is no longer the engine was stopped on purpose, even when its
+            // event comes after restarting was cleared.
+            if (exiting || restarting || sender != engine) return;
             // Exit code 98 is taken to mean the engine found the port taken, which gets the same
             // fatal dialog as a blocked start.
             if (code == PortInUseExitCode)
@@ -408,10 +409,11 @@ namespace McBrowserLauncher
             foreach (string raw in output.Split('\n'))
             {
                 string line = raw.Trim();
-                if (!line.Contains("LISTENING")) continue;
                 string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 // TCP 127.0.0.1:4000 0.0.0.0:0 LISTENING 1234
-                if (parts.Length >= 5 && parts[1].EndsWith(":4000"))
+                // The state word is translated on localized Windows, so a listening socket is
+                // told by its foreign address, whose port is 0.
+                if (parts.Length >= 5 && parts[1].EndsWith(":4000") && parts[2].EndsWith(":0"))
                 {
                     int pid;
                     // PIDs 0 to 4 are the idle and System processes, which cannot be killed; they

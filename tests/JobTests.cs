@@ -50,8 +50,11 @@ namespace McBrowserLauncher.Tests
         }
 
         [Fact]
-        public void Restart_EndsLeftoverEngine_StartsOwnWithoutBrowser()
+        public void Restart_EndsLeftoverEngine_FoundInSpanishNetstat_StartsOwnWithoutBrowser()
         {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            // A Spanish Windows prints ESCUCHANDO for LISTENING.
+            string binDir = CommandFirstOnPath("netstat", "PATH=\"" + path + "\" netstat \"$@\" | sed s/LISTENING/ESCUCHANDO/");
             Process leftover = StartEngineStandIn();
             TrayContext tray = null;
             try
@@ -72,6 +75,8 @@ namespace McBrowserLauncher.Tests
             {
                 if (tray != null) Click(tray, "Salir de McBrowser");
                 if (!leftover.HasExited) leftover.Kill();
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(binDir, true);
             }
         }
 
@@ -91,13 +96,9 @@ namespace McBrowserLauncher.Tests
         [Fact]
         public void ViewLog_CreatesMissingLog_AndOpensItInNotepad()
         {
-            string binDir = Path.Combine(Path.GetTempPath(), "mcb-notepad-" + Guid.NewGuid().ToString("N"));
-            string record = Path.Combine(binDir, "args");
-            Directory.CreateDirectory(binDir);
-            File.WriteAllText(Path.Combine(binDir, "notepad.exe"), "#!/bin/sh\necho \"$@\" > \"" + record + "\"\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(binDir, "notepad.exe") + "\"").WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", binDir + Path.PathSeparator + path);
+            string record = Path.Combine(Path.GetTempPath(), "mcb-notepad-" + Guid.NewGuid().ToString("N"));
+            string binDir = CommandFirstOnPath("notepad.exe", "echo \"$@\" > \"" + record + "\"");
             TrayContext tray = new TrayContext();
             try
             {
@@ -113,6 +114,7 @@ namespace McBrowserLauncher.Tests
                 Click(tray, "Salir de McBrowser");
                 Environment.SetEnvironmentVariable("PATH", path);
                 Directory.Delete(binDir, true);
+                File.Delete(record);
             }
         }
 
@@ -167,6 +169,17 @@ namespace McBrowserLauncher.Tests
             };
             psi.EnvironmentVariables["MCB_NO_BROWSER"] = "1";
             return Process.Start(psi);
+        }
+
+        /// <summary>Writes a shell script named name into a new folder put first on PATH, and returns the folder.</summary>
+        private static string CommandFirstOnPath(string name, string script)
+        {
+            string binDir = Path.Combine(Path.GetTempPath(), "mcb-bin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(binDir);
+            File.WriteAllText(Path.Combine(binDir, name), "#!/bin/sh\n" + script + "\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(binDir, name) + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", binDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            return binDir;
         }
 
         private static void Click(TrayContext context, string text)
