@@ -48,7 +48,7 @@ namespace McBrowserLauncher
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (s, e) =>
                 {
-                    Program.LogUnexpected(e.Exception);
+                    LogUnexpected(e.Exception);
                     try
                     {
                         MessageBox.Show(
@@ -224,8 +224,8 @@ namespace McBrowserLauncher
                 WindowStyle = ProcessWindowStyle.Hidden,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = System.Text.Encoding.UTF8,
-                StandardErrorEncoding = System.Text.Encoding.UTF8
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8
             };
             // Unbuffered output makes each line reach OutputDataReceived and the log as it is
             // printed, not when the buffer flushes.
